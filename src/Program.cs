@@ -3,6 +3,16 @@ using System.Windows.Forms;
 
 namespace ZQToolbox
 {
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.Run(new MainForm());
+        }
+    }
+
     public class MainForm : Form
     {
         Panel sidebar, content, statusStrip;
@@ -268,7 +278,7 @@ namespace ZQToolbox
                 {
                     System.Text.StringBuilder csv = new System.Text.StringBuilder();
                     csv.Append("类型,内容\r\n");
-                    foreach (System.Windows.Forms.ListViewItem it in eList.Items) csv.Append(it.Text + "," + it.SubItems[1].Text + "\r\n");
+                    foreach (System.Windows.Forms.ListViewItem it in eList.Items) csv.Append(it.Text + "," + (it.SubItems[1].Text.Contains(",") || it.SubItems[1].Text.Contains("\"") ? "\"" + it.SubItems[1].Text.Replace("\"", "\"\"") + "\"" : it.SubItems[1].Text) + "\r\n");
                     // The BOM is added by hand while the encoding itself emits none, so the file
                     // starts with exactly one BOM. Excel uses it to open the file as UTF-8.
                     System.IO.File.WriteAllText(dlg.FileName, "\uFEFF" + csv.ToString(), new System.Text.UTF8Encoding(false));
@@ -296,6 +306,7 @@ namespace ZQToolbox
             dInfo = new Label { Text = "未扫描", Location = new System.Drawing.Point(195, 72), AutoSize = true, ForeColor = System.Drawing.Color.FromArgb(100, 116, 139) };
             p.Controls.Add(dInfo);
             dList = LView(0, 108, 700, 330);
+            dList.CheckBoxes = true;
             dList.Columns.Add("分组", 60); dList.Columns.Add("文件", 480); dList.Columns.Add("大小", 140);
             p.Controls.Add(dList);
             Button mv = Btn("把勾选的移到 _重复文件 文件夹", 0, 450, 240, System.Drawing.Color.FromArgb(37, 99, 235));
