@@ -16,7 +16,9 @@ namespace ZQToolbox.Tests
         public StandIn()
         {
             string project = System.IO.Path.GetFullPath(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/LicenseServer"));
-            Run("build \"" + project + "\"").WaitForExit();
+            System.Diagnostics.Process build = Run("build \"" + project + "\"");
+            build.StandardOutput.ReadToEnd();
+            build.WaitForExit();
             server = Run("\"" + System.IO.Path.Combine(project, "bin/Debug/net10.0/LicenseServer.dll") + "\"");
             Environment.SetEnvironmentVariable("ZQTOOLBOX_LICENSE_SERVER", "http://localhost:8765");
             for (int i = 0; ; i++)
