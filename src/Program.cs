@@ -222,14 +222,15 @@ namespace ZQToolbox
                 string oldP = System.IO.Path.Combine(rFolder, it.Text);
                 string newP = System.IO.Path.Combine(rFolder, it.SubItems[1].Text);
                 // File.Move is not attempted when a file with the new name already exists, so no
-                // existing file is overwritten.
-                try { if (!System.IO.File.Exists(newP)) System.IO.File.Move(oldP, newP); log.Append(it.Text + "  ->  " + it.SubItems[1].Text + "\r\n"); ok++; }
+                // existing file is overwritten; that counts as a failure unless the name is unchanged.
+                try { if (!System.IO.File.Exists(newP)) System.IO.File.Move(oldP, newP); else if (newP != oldP) throw new System.IO.IOException(); log.Append(it.Text + "  ->  " + it.SubItems[1].Text + "\r\n"); ok++; }
                 catch { log.Append(it.Text + "  ->  [失败] " + it.SubItems[1].Text + "\r\n"); fail++; }
             }
             // The log is written only after every move has been tried, as UTF-8 without a BOM. A
-            // failed write is ignored, so the rename result still shows.
-            try { System.IO.File.WriteAllText(System.IO.Path.Combine(rFolder, "改名日志_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt"), log.ToString(), new System.Text.UTF8Encoding(false)); } catch { }
-            MessageBox.Show("完成：成功 " + ok + " 个，失败 " + fail + " 个。\r\n改名日志已写入文件夹。", "批量改名");
+            // failed write is reported with the rename result.
+            string logNote = "改名日志已写入文件夹。";
+            try { System.IO.File.WriteAllText(System.IO.Path.Combine(rFolder, "改名日志_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt"), log.ToString(), new System.Text.UTF8Encoding(false)); } catch (Exception ex) { logNote = "改名日志写入失败：" + ex.Message; }
+            MessageBox.Show("完成：成功 " + ok + " 个，失败 " + fail + " 个。\r\n" + logNote, "批量改名");
             // Reloading rebuilds the preview from the renamed files on disk.
             LoadRenameList();
         }
@@ -324,6 +325,8 @@ namespace ZQToolbox
                 System.Collections.Generic.Dictionary<long, System.Collections.Generic.List<string>> bySize = new System.Collections.Generic.Dictionary<long, System.Collections.Generic.List<string>>();
                 foreach (string f in System.IO.Directory.GetFiles(dFolder, "*", System.IO.SearchOption.AllDirectories))
                 {
+                    // Copies already moved to _重复文件 are not scanned again.
+                    if (System.IO.Path.GetDirectoryName(f) == System.IO.Path.Combine(dFolder, "_重复文件")) continue;
                     try
                     {
                         System.IO.FileInfo fi = new System.IO.FileInfo(f);
@@ -370,9 +373,9 @@ namespace ZQToolbox
                             {
                                 System.Windows.Forms.ListViewItem it = new System.Windows.Forms.ListViewItem(gid.ToString());
                                 // The path is stored relative to the scanned folder by dropping
-                                // the folder plus one separator. MoveDupes joins it back onto
-                                // dFolder.
-                                it.SubItems.Add(hk.Value[i].Substring(dFolder.Length + 1));
+                                // the folder, without a trailing separator, plus one separator.
+                                // MoveDupes joins it back onto dFolder.
+                                it.SubItems.Add(hk.Value[i].Substring(dFolder.TrimEnd(System.IO.Path.DirectorySeparatorChar).Length + 1));
                                 it.SubItems.Add(new System.IO.FileInfo(hk.Value[i]).Length.ToString("#,##0") + " B");
                                 // Only the first file of each group stays unchecked, so by default
                                 // one copy per group remains in place.
@@ -402,6 +405,7 @@ namespace ZQToolbox
             if (dFolder == "") return;
             string dupDir = System.IO.Path.Combine(dFolder, "_重复文件");
             int moved = 0;
+            string failed = "";
             foreach (System.Windows.Forms.ListViewItem it in dList.Items)
             {
                 if (!it.Checked) continue;
@@ -419,11 +423,10 @@ namespace ZQToolbox
                     System.IO.File.Move(src, dest);
                     moved++;
                 }
-                catch { }
+                catch (Exception ex) { failed += "\r\n" + it.SubItems[1].Text + "：" + ex.Message; }
             }
-            MessageBox.Show("已移动 " + moved + " 个文件到 " + dupDir, "重复文件");
-            // Rescanning removes the moved files from the list. Files inside _重复文件 are scanned as
-            // well, because the search covers all subdirectories.
+            MessageBox.Show("已移动 " + moved + " 个文件到 " + dupDir + (failed == "" ? "" : "\r\n移动失败：" + failed), "重复文件");
+            // Rescanning removes the moved files from the list. Files inside _重复文件 are left out.
             ScanDupes();
         }
 

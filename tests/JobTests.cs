@@ -157,13 +157,14 @@ namespace ZQToolbox.Tests
                 Ui.Set(form, "rFolder", dir);
                 Ui.Get<CheckBox>(form, "rDate").Checked = false;
                 Ui.Get<TextBox>(form, "rPrefix").Text = "X-";
-                Assert.Equal(2, Ui.Answering(() => Ui.Call(form, "DoRename")).Count);
+                Assert.Equal("完成：成功 2 个，失败 1 个。\r\n改名日志已写入文件夹。", Ui.Answering(() => Ui.Call(form, "DoRename"))[1]);
                 Assert.Equal("a", File.ReadAllText(Path.Combine(dir, "X-a.txt")));
                 Assert.Equal("b", File.ReadAllText(Path.Combine(dir, "b.txt")));
                 Assert.Equal("keep", File.ReadAllText(Path.Combine(dir, "X-X-b.txt")));
                 string log = File.ReadAllText(Directory.GetFiles(dir, "改名日志_*.txt").Single());
                 Assert.Contains("a.txt  ->  X-a.txt\r\n", log);
                 Assert.Contains("X-b.txt  ->  X-X-b.txt\r\n", log);
+                Assert.Contains("b.txt  ->  [失败] X-b.txt\r\n", log);
                 Assert.Equal(4, Directory.GetFiles(dir).Length);
             });
         }
@@ -175,7 +176,7 @@ namespace ZQToolbox.Tests
         {
             Ui.WithForm(form =>
             {
-                Ui.Set(form, "dFolder", DupeFolder());
+                Ui.Set(form, "dFolder", DupeFolder() + Path.DirectorySeparatorChar);
                 Ui.Call(form, "ScanDupes");
                 ListView list = Ui.Get<ListView>(form, "dList");
                 Assert.True(list.CheckBoxes);
@@ -204,6 +205,7 @@ namespace ZQToolbox.Tests
                 Assert.Equal("older", File.ReadAllText(Path.Combine(aside, "b.txt")));
                 Assert.Equal("same", File.ReadAllText(Path.Combine(aside, "b_1.txt")));
                 Assert.Equal("same", File.ReadAllText(Path.Combine(aside, "c.txt")));
+                Assert.Empty(Ui.Get<ListView>(form, "dList").Items);
             });
         }
 
