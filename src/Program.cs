@@ -279,7 +279,7 @@ namespace ZQToolbox
                 {
                     System.Text.StringBuilder csv = new System.Text.StringBuilder();
                     csv.Append("类型,内容\r\n");
-                    foreach (System.Windows.Forms.ListViewItem it in eList.Items) csv.Append(it.Text + "," + (it.SubItems[1].Text.Contains(",") || it.SubItems[1].Text.Contains("\"") ? "\"" + it.SubItems[1].Text.Replace("\"", "\"\"") + "\"" : it.SubItems[1].Text) + "\r\n");
+                    foreach (System.Windows.Forms.ListViewItem it in eList.Items) csv.Append(it.Text + "," + CsvField(it.SubItems[1].Text) + "\r\n");
                     // The BOM is added by hand while the encoding itself emits none, so the file
                     // starts with exactly one BOM. Excel uses it to open the file as UTF-8.
                     System.IO.File.WriteAllText(dlg.FileName, "\uFEFF" + csv.ToString(), new System.Text.UTF8Encoding(false));
@@ -523,9 +523,7 @@ namespace ZQToolbox
                     opt.Append(string.Join(",", headers.ToArray()) + "\r\n");
                     foreach (System.Collections.Generic.List<string> r in deduped)
                     {
-                        // A field containing a comma or a quote is wrapped in quotes, with inner
-                        // quotes doubled. For example, say "hi" becomes "say ""hi""".
-                        System.Collections.Generic.IEnumerable<string> parts = System.Linq.Enumerable.Select(r, x => x.Contains(",") || x.Contains("\"") ? "\"" + x.Replace("\"", "\"\"") + "\"" : x);
+                        System.Collections.Generic.IEnumerable<string> parts = System.Linq.Enumerable.Select(r, CsvField);
                         opt.Append(string.Join(",", System.Linq.Enumerable.ToArray(parts)) + "\r\n");
                     }
                     System.IO.File.WriteAllText(dlg.FileName, "\uFEFF" + opt.ToString(), new System.Text.UTF8Encoding(false));
@@ -533,6 +531,9 @@ namespace ZQToolbox
                 }
             }
         }
+        // A field containing a comma or a quote is wrapped in quotes, with inner quotes doubled.
+        // For example, say "hi" becomes "say ""hi""".
+        static string CsvField(string x) { return x.Contains(",") || x.Contains("\"") ? "\"" + x.Replace("\"", "\"\"") + "\"" : x; }
         string ReadCsv(string path)
         {
             byte[] b = System.IO.File.ReadAllBytes(path);
