@@ -323,10 +323,11 @@ namespace ZQToolbox
             {
                 // 先按大小分组（同大小才可能重复），再算 MD5
                 System.Collections.Generic.Dictionary<long, System.Collections.Generic.List<string>> bySize = new System.Collections.Generic.Dictionary<long, System.Collections.Generic.List<string>>();
+                // Copies already moved to _重复文件 are not scanned again.
+                string dupDir = System.IO.Path.Combine(dFolder, "_重复文件");
                 foreach (string f in System.IO.Directory.GetFiles(dFolder, "*", System.IO.SearchOption.AllDirectories))
                 {
-                    // Copies already moved to _重复文件 are not scanned again.
-                    if (System.IO.Path.GetDirectoryName(f) == System.IO.Path.Combine(dFolder, "_重复文件")) continue;
+                    if (System.IO.Path.GetDirectoryName(f) == dupDir) continue;
                     try
                     {
                         System.IO.FileInfo fi = new System.IO.FileInfo(f);
