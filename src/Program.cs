@@ -38,10 +38,10 @@ namespace ZQToolbox
             BackColor = System.Drawing.Color.FromArgb(248, 250, 252);
             Font = new System.Drawing.Font("Microsoft YaHei UI", 9.0f);
             BuildLayout();
-            InitPage1();
-            InitPage2();
-            InitPage3();
-            InitPage4();
+            BuildRenamePage();
+            BuildExtractPage();
+            BuildDuplicatePage();
+            BuildCsvPage();
             SelectPage(0);
             var bw = new System.ComponentModel.BackgroundWorker();
             // The license check runs on a background thread so a slow or unreachable server does
@@ -128,7 +128,7 @@ namespace ZQToolbox
         // ================================================================
         // 第一页：批量改名
         // ================================================================
-        void InitPage1()
+        void BuildRenamePage()
         {
             Panel p = pages[0];
             p.Controls.Add(Title("批量改名"));
@@ -170,10 +170,10 @@ namespace ZQToolbox
             Button go = Btn("执行改名", 720, y + 4, 130, System.Drawing.Color.FromArgb(37, 99, 235));
             go.Click += DoRename;
             p.Controls.Add(go);
-            p.Controls.Add(Hint2(720, y + 48, "预览实时更新；执行后会在文件夹里生成改名日志，出问题可对照恢复。"));
+            p.Controls.Add(HintAt(720, y + 48, "预览实时更新；执行后会在文件夹里生成改名日志，出问题可对照恢复。"));
         }
 
-        static Label Hint2(int x, int y, string t) { return new Label { Text = t, Location = new System.Drawing.Point(x, y), Size = new System.Drawing.Size(250, 90), Font = new System.Drawing.Font("Microsoft YaHei UI", 8.5f), ForeColor = System.Drawing.Color.FromArgb(100, 116, 139) }; }
+        static Label HintAt(int x, int y, string t) { return new Label { Text = t, Location = new System.Drawing.Point(x, y), Size = new System.Drawing.Size(250, 90), Font = new System.Drawing.Font("Microsoft YaHei UI", 8.5f), ForeColor = System.Drawing.Color.FromArgb(100, 116, 139) }; }
 
         void LoadRenameList()
         {
@@ -240,7 +240,7 @@ namespace ZQToolbox
         // ================================================================
         TextBox eInput;
         ListView eList;
-        void InitPage2()
+        void BuildExtractPage()
         {
             Panel p = pages[1];
             p.Controls.Add(Title("文本提取"));
@@ -295,7 +295,7 @@ namespace ZQToolbox
         Label dInfo;
         string dFolder = "";
         System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>> dupGroups = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>();
-        void InitPage3()
+        void BuildDuplicatePage()
         {
             Panel p = pages[2];
             p.Controls.Add(Title("重复文件查找"));
@@ -437,7 +437,7 @@ namespace ZQToolbox
         ListView cList;
         Label cInfo;
         System.Collections.Generic.List<string> cFiles = new System.Collections.Generic.List<string>();
-        void InitPage4()
+        void BuildCsvPage()
         {
             Panel p = pages[3];
             p.Controls.Add(Title("CSV 合并"));
