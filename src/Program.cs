@@ -198,8 +198,8 @@ namespace ZQToolbox
                     // The parts go in the order prefix, date, sequence, stem, extension. For
                     // example, prefix "A" with the date off, sequence 3, stem "plan" and ".txt"
                     // upper-cased gives "A03-plan.TXT".
-                    string ns = (rPrefix.Text) + (rDate.Checked ? today + "-" : "") + (rSeq.Checked ? seq.ToString("00") + "-" : "") + stem + ext;
-                    System.Windows.Forms.ListViewItem it = new System.Windows.Forms.ListViewItem(f); it.SubItems.Add(ns); rList.Items.Add(it);
+                    string newName = (rPrefix.Text) + (rDate.Checked ? today + "-" : "") + (rSeq.Checked ? seq.ToString("00") + "-" : "") + stem + ext;
+                    System.Windows.Forms.ListViewItem it = new System.Windows.Forms.ListViewItem(f); it.SubItems.Add(newName); rList.Items.Add(it);
                     seq++;
                 }
             }
@@ -417,10 +417,10 @@ namespace ZQToolbox
                     if (!System.IO.Directory.Exists(dupDir)) System.IO.Directory.CreateDirectory(dupDir);
                     string src = System.IO.Path.Combine(dFolder, it.SubItems[1].Text);
                     string dest = System.IO.Path.Combine(dupDir, System.IO.Path.GetFileName(src));
-                    int guard = 1;
+                    int counter = 1;
                     // On a name clash a counter goes before the extension: a.txt, then a_1.txt,
                     // a_2.txt, and so on.
-                    while (System.IO.File.Exists(dest)) { dest = System.IO.Path.Combine(dupDir, System.IO.Path.GetFileNameWithoutExtension(src) + "_" + guard + System.IO.Path.GetExtension(src)); guard++; }
+                    while (System.IO.File.Exists(dest)) { dest = System.IO.Path.Combine(dupDir, System.IO.Path.GetFileNameWithoutExtension(src) + "_" + counter + System.IO.Path.GetExtension(src)); counter++; }
                     System.IO.File.Move(src, dest);
                     moved++;
                 }
@@ -491,16 +491,16 @@ namespace ZQToolbox
                 if (lines.Length == 0) continue;
                 // Header names are trimmed of spaces and surrounding quotes, so " "Name" " and
                 // Name count as the same column.
-                System.Collections.Generic.List<string> hMy = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(lines[0].Split(','), x => x.Trim().Trim('"')));
+                System.Collections.Generic.List<string> fileHeaders = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(lines[0].Split(','), x => x.Trim().Trim('"')));
                 // Headers are a union kept in first-seen order. For example, files with A,B and
                 // B,C give A,B,C.
-                foreach (string h in hMy) if (!headers.Contains(h)) headers.Add(h);
+                foreach (string h in fileHeaders) if (!headers.Contains(h)) headers.Add(h);
                 for (int i = 1; i < lines.Length; i++)
                 {
-                    System.Collections.Generic.List<string> vMy = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(lines[i].Split(','), x => x.Trim().Trim('"')));
-                    while (vMy.Count < hMy.Count) vMy.Add("");
+                    System.Collections.Generic.List<string> values = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(lines[i].Split(','), x => x.Trim().Trim('"')));
+                    while (values.Count < fileHeaders.Count) values.Add("");
                     var dict = new System.Collections.Generic.Dictionary<string, string>();
-                    for (int k = 0; k < hMy.Count && k < vMy.Count; k++) dict[hMy[k]] = vMy[k];
+                    for (int k = 0; k < fileHeaders.Count && k < values.Count; k++) dict[fileHeaders[k]] = values[k];
                     // Each row is laid out against the headers known at that moment, so rows from
                     // earlier files hold fewer entries than the final header list.
                     allRows.Add(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(headers, col => dict.ContainsKey(col) ? dict[col] : "")));
@@ -520,14 +520,14 @@ namespace ZQToolbox
             {
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
-                    System.Text.StringBuilder opt = new System.Text.StringBuilder();
-                    opt.Append(string.Join(",", headers.ToArray()) + "\r\n");
+                    System.Text.StringBuilder csv = new System.Text.StringBuilder();
+                    csv.Append(string.Join(",", headers.ToArray()) + "\r\n");
                     foreach (System.Collections.Generic.List<string> r in deduped)
                     {
                         System.Collections.Generic.IEnumerable<string> parts = System.Linq.Enumerable.Select(r, CsvField);
-                        opt.Append(string.Join(",", System.Linq.Enumerable.ToArray(parts)) + "\r\n");
+                        csv.Append(string.Join(",", System.Linq.Enumerable.ToArray(parts)) + "\r\n");
                     }
-                    System.IO.File.WriteAllText(dlg.FileName, "\uFEFF" + opt.ToString(), new System.Text.UTF8Encoding(false));
+                    System.IO.File.WriteAllText(dlg.FileName, "\uFEFF" + csv.ToString(), new System.Text.UTF8Encoding(false));
                     MessageBox.Show("合并完成：读入 " + totalRead + " 行，去重后 " + deduped.Count + " 行，" + headers.Count + " 列。", "CSV 合并");
                 }
             }
