@@ -79,8 +79,8 @@ namespace ZQToolbox
             statusStrip.Controls.Add(link);
             statusStrip.Controls.Add(lblStatus);
 
-            pages = new Panel[5];
-            for (int i = 0; i < 5; i++)
+            pages = new Panel[navs.Length];
+            for (int i = 0; i < pages.Length; i++)
             {
                 pages[i] = new Panel { Dock = DockStyle.Fill, BackColor = System.Drawing.Color.FromArgb(248, 250, 252) };
                 content.Controls.Add(pages[i]);
@@ -113,7 +113,7 @@ namespace ZQToolbox
         Label Hint(string t) { return new Label { Text = t, Font = new System.Drawing.Font("Microsoft YaHei UI", 8.5f), ForeColor = System.Drawing.Color.FromArgb(100, 116, 139), AutoSize = true }; }
         Button Btn(string t, int x, int y, int w, System.Drawing.Color back) { return new Button { Text = t, Location = new System.Drawing.Point(x, y), Size = new System.Drawing.Size(w, 34), FlatStyle = FlatStyle.Flat, BackColor = back, ForeColor = System.Drawing.Color.White, Font = new System.Drawing.Font("Microsoft YaHei UI", 9f, System.Drawing.FontStyle.Bold), Cursor = Cursors.Hand }; }
         TextBox TBox(int x, int y, int w) { return new TextBox { Location = new System.Drawing.Point(x, y), Size = new System.Drawing.Size(w, 26), Font = new System.Drawing.Font("Microsoft YaHei UI", 9f) }; }
-        ListView LView(int x, int y, int w, int h) { ListView v = new ListView { Location = new System.Drawing.Point(x, y), Size = new System.Drawing.Size(w, h), View = View.Details, FullRowSelect = true, GridLines = true, HeaderStyle = ColumnHeaderStyle.Nonclickable, Font = new System.Drawing.Font("Microsoft YaHei UI", 9f) }; return v; }
+        ListView LView(int x, int y, int w, int h) { return new ListView { Location = new System.Drawing.Point(x, y), Size = new System.Drawing.Size(w, h), View = View.Details, FullRowSelect = true, GridLines = true, HeaderStyle = ColumnHeaderStyle.Nonclickable, Font = new System.Drawing.Font("Microsoft YaHei UI", 9f) }; }
 
         // ---------------- 公用：状态刷新 ----------------
         void RefreshLicenseUi()
@@ -151,11 +151,8 @@ namespace ZQToolbox
             rSeq = new CheckBox { Text = "加序号 01-", Location = new System.Drawing.Point(320, y + 4), AutoSize = true };
             rSeq.CheckedChanged += delegate { LoadRenameList(); }; p.Controls.Add(rSeq);
 
-            rUpperExt = new CheckBox { Text = "扩展名大写", Location = System.Drawing.Point.Empty, AutoSize = true };
-            // The location is set after the control is added. The final position is the same as
-            // setting it in the initializer.
-            p.Controls.Add(rUpperExt); rUpperExt.Location = new System.Drawing.Point(440, y + 4);
-            rUpperExt.CheckedChanged += delegate { LoadRenameList(); };
+            rUpperExt = new CheckBox { Text = "扩展名大写", Location = new System.Drawing.Point(440, y + 4), AutoSize = true };
+            rUpperExt.CheckedChanged += delegate { LoadRenameList(); }; p.Controls.Add(rUpperExt);
 
             y += 40;
             p.Controls.Add(new Label { Text = "查找替换：把文件名里的", Location = new System.Drawing.Point(0, y + 6), AutoSize = true });
@@ -198,7 +195,7 @@ namespace ZQToolbox
                     // The parts go in the order prefix, date, sequence, stem, extension. For
                     // example, prefix "A" with the date off, sequence 3, stem "plan" and ".txt"
                     // upper-cased gives "A03-plan.TXT".
-                    string newName = (rPrefix.Text) + (rDate.Checked ? today + "-" : "") + (rSeq.Checked ? seq.ToString("00") + "-" : "") + stem + ext;
+                    string newName = rPrefix.Text + (rDate.Checked ? today + "-" : "") + (rSeq.Checked ? seq.ToString("00") + "-" : "") + stem + ext;
                     System.Windows.Forms.ListViewItem it = new System.Windows.Forms.ListViewItem(f); it.SubItems.Add(newName); rList.Items.Add(it);
                     seq++;
                 }
@@ -446,10 +443,7 @@ namespace ZQToolbox
             Button add = Btn("添加 CSV 文件…", 0, 64, 130, System.Drawing.Color.FromArgb(71, 85, 105));
             add.Click += delegate
             {
-                // The dialog is disposed in finally because it is not wrapped in using.
-                OpenFileDialog dlg = new OpenFileDialog { Filter = "CSV 文件|*.csv;*.txt", Multiselect = true };
-                try { if (dlg.ShowDialog() == DialogResult.OK) { cFiles.AddRange(dlg.FileNames); RefreshCsvList(); } }
-                finally { if (dlg != null) dlg.Dispose(); }
+                using (OpenFileDialog dlg = new OpenFileDialog { Filter = "CSV 文件|*.csv;*.txt", Multiselect = true }) { if (dlg.ShowDialog() == DialogResult.OK) { cFiles.AddRange(dlg.FileNames); RefreshCsvList(); } }
             };
             p.Controls.Add(add);
             Button clear = Btn("清空列表", 140, 64, 100, System.Drawing.Color.FromArgb(148, 163, 184));
@@ -524,8 +518,7 @@ namespace ZQToolbox
                     csv.Append(string.Join(",", headers.ToArray()) + "\r\n");
                     foreach (System.Collections.Generic.List<string> r in deduped)
                     {
-                        System.Collections.Generic.IEnumerable<string> parts = System.Linq.Enumerable.Select(r, CsvField);
-                        csv.Append(string.Join(",", System.Linq.Enumerable.ToArray(parts)) + "\r\n");
+                        csv.Append(string.Join(",", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(r, CsvField))) + "\r\n");
                     }
                     System.IO.File.WriteAllText(dlg.FileName, "\uFEFF" + csv.ToString(), new System.Text.UTF8Encoding(false));
                     MessageBox.Show("合并完成：读入 " + totalRead + " 行，去重后 " + deduped.Count + " 行，" + headers.Count + " 列。", "CSV 合并");
