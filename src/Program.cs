@@ -337,8 +337,7 @@ namespace ZQToolbox
                     catch { }
                 }
                 // One MD5 instance is reused for every file. ComputeHash resets it on each call.
-                System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create();
-                try
+                using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
                 {
                     int gid = 0;
                     foreach (System.Collections.Generic.KeyValuePair<long, System.Collections.Generic.List<string>> kv in bySize)
@@ -389,7 +388,6 @@ namespace ZQToolbox
                         }
                     }
                 }
-                finally { if (md5 != null) md5.Dispose(); }
                 // The count is of groups, not of files. Each group holds at least two files with
                 // the same size and MD5.
                 dInfo.Text = "发现 " + dupGroups.Count + " 组重复，勾选的是多余副本（每组默认保留 1 个）";
